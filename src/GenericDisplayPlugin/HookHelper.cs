@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace Plugin_Display_Common
 {
-    public delegate void CallbackDelegate();
+    public delegate void CallbackDelegate(int value);
 
     class HookHelper
     {

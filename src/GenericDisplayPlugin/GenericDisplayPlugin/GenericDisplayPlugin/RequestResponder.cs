@@ -50,7 +50,7 @@ namespace Plugin_Display_Common
                 m_imcTelemetryLogger = value;
             }
         }
-        bool isFeatureSupported;
+        bool isFeatureSupported = true;
         private object hLock = new object();
         private object rLock = new object();
 
@@ -78,6 +78,7 @@ namespace Plugin_Display_Common
         }
         private RequestResponder()
         {
+            GetEnclosureType();
             RecoverDynamicBrightnessControl();
             if (IsSettingsAppRunning())
             {

@@ -1,0 +1,160 @@
+using System.Linq;
+using Evritra.Modern.ImController.ImClient.Models;
+using Evritra.Modern.CoreTypes.Contracts.Messaging.v2.Commands;
+using Evritra.Modern.CoreTypes.Events.WindowMessage;
+using Evritra.Modern.Utilities.Services;
+using Xunit;
+using static GenericDisplayPlugin.Tests.PluginFixture;
+
+namespace GenericDisplayPlugin.Tests
+{
+    [Collection("Plugin")]
+    public class PluginEntryTests
+    {
+        readonly PluginFixture _fixture;
+
+        public PluginEntryTests(PluginFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        [Fact]
+        public void StartRestoresTheBrightnessLeftDimmed()
+        {
+            Assert.Equal(30, _fixture.StartDC);
+            Assert.Equal(70, _fixture.StartAC);
+        }
+
+        [Fact]
+        public void CapabilitiesFollowTheEnclosureAndTheRegistry()
+        {
+            var data = Data(_fixture.Request("Get-Capabilities"));
+            var capabilities = Serializer.Deserialize<Evritra.Modern.Contracts.Display.CapabilityResponse>(data).List.Items.ToDictionary(c => c.key, c => c.value);
+
+            Assert.Equal("False", capabilities["Brightness"]);
+            Assert.Equal("False", capabilities["BrightnessLevelOnLockScreen"]);
+            Assert.Equal("True", capabilities["AutoBrightness"]);
+            Assert.Equal("True", capabilities["ScreenRotation"]);
+            Assert.Equal("False", capabilities["DisplayOrientation"]);
+            Assert.Equal("3", capabilities["DisplayPortSwitch"]);
+            Assert.Equal("True", capabilities["DisplayProperty"]);
+        }
+
+        [Fact]
+        public void GetBrightnessReadsThePowerSourceInUse()
+        {
+            Write(PanelKey, "ACBrightness", 42);
+            Write(PanelKey, "DCBrightness", 24);
+
+            Assert.Equal("42", Value(_fixture.Request("Get-Brightness"), "Brightness"));
+        }
+
+        [Fact]
+        public void GetSettingsReadsEverySetting()
+        {
+            Write(PanelKey, "ACBrightness", 33);
+            Write(PanelKey, "AutoBrightness", 1);
+            Write(PortSwitchKey, "Position", 2);
+
+            var response = _fixture.Request("Get-Settings");
+
+            Assert.Equal("33", Value(response, "Brightness"));
+            Assert.Equal("ON", Value(response, "AutoBrightness"));
+            Assert.Equal("2", Value(response, "DisplayPortSwitch"));
+            Assert.Equal(new[] { "Brightness", "AutoBrightness", "ScreenRotation", "DisplayOrientation", "DisplayPortSwitch" }, Settings(response).Select(s => s.key));
+        }
+
+        [Fact]
+        public void SetSettingsChangesEachSetting()
+        {
+            var response = _fixture.Request("Set-Settings", SetParameter(
+                "Brightness", "61", "AutoBrightness", "OFF", "ScreenRotation", "ON", "BrightnessLevelOnLockScreen", "ON", "DisplayPortSwitch", "1"));
+
+            Assert.Equal("00000000", ErrorCode(response));
+            var settings = _fixture.Request("Get-Settings");
+            Assert.Equal("61", Value(settings, "Brightness"));
+            Assert.Equal("OFF", Value(settings, "AutoBrightness"));
+            Assert.Equal("ON", Value(settings, "ScreenRotation"));
+            Assert.Equal("1", Value(settings, "DisplayPortSwitch"));
+            Assert.Equal(1, Read(DisplayKey, "ScreenLockBrightnessChangeEnabled"));
+        }
+
+        [Fact]
+        public void SetSettingsRejectsValuesOfTheWrongForm()
+        {
+            Write(PanelKey, "AutoBrightness", 0);
+            Write(PortSwitchKey, "Position", 2);
+
+            var onOff = _fixture.Request("Set-Settings", SetParameter("AutoBrightness", "maybe"));
+            var port = _fixture.Request("Set-Settings", SetParameter("DisplayPortSwitch", "left"));
+
+            Assert.StartsWith("Request failed", Data(onOff));
+            Assert.Equal(0, Read(PanelKey, "AutoBrightness"));
+            Assert.Equal("00000000", ErrorCode(port));
+            Assert.Equal(2, Read(PortSwitchKey, "Position"));
+        }
+
+        [Fact]
+        public void LaunchDisplayPropertiesOpensThem()
+        {
+            var log = LogLength();
+
+            Assert.Equal("00000000", ErrorCode(_fixture.Request("Launch-DisplayProperties")));
+            Assert.Contains("Launch display properties", LogSince(log));
+        }
+
+        [Fact]
+        public void MessageActionOpenStopsTheRecommendation()
+        {
+            Delete(PortSwitchKey, "StopRecommendedToast");
+            var messaging = "ImController.Messaging";
+
+            var withoutArguments = _fixture.Request("Receive-MessageAction", Serializer.Serialize(new NotificationAction()), messaging);
+            Assert.Equal("Message action Received", Data(withoutArguments));
+            Assert.Null(Read(PortSwitchKey, "StopRecommendedToast"));
+
+            _fixture.Request("Receive-MessageAction", Serializer.Serialize(new NotificationAction { NotificationArguments = "action=toast&choice=open" }), messaging);
+            Assert.Equal(1, Read(PortSwitchKey, "StopRecommendedToast"));
+        }
+
+        [Fact]
+        public void AppUninstallTurnsLockScreenDimmingOff()
+        {
+            _fixture.Request("Set-Settings", SetParameter("BrightnessLevelOnLockScreen", "ON"));
+
+            _fixture.Request("Handle-AppUninstall", contract: "AppEvents");
+
+            Assert.Equal(0, Read(DisplayKey, "ScreenLockBrightnessChangeEnabled"));
+        }
+
+        [Fact]
+        public void ExternalMonitorArrivalRecommendsTheSwitchUntilStopped()
+        {
+            Delete(PortSwitchKey, "StopRecommendedToast");
+            string Arrival(string guid) => Serializer.Serialize(new DeviceChangeEventReaction { DevInterfaceClassGuid = guid, DbtEventValue = 32768 });
+            var log = LogLength();
+
+            _fixture.Event("DeviceChange", Arrival("00000000-0000-0000-0000-000000000000"));
+            Assert.DoesNotContain("Recommend", LogSince(log));
+
+            _fixture.Event("DeviceChange", Arrival("E6F07B5F-EE97-4A90-B076-33F57BF4EAA7"));
+            Assert.Contains("Recommend the DisplayPort switch", LogSince(log));
+
+            Write(PortSwitchKey, "StopRecommendedToast", 1);
+            log = LogLength();
+            _fixture.Event("DeviceChange", Arrival("E6F07B5F-EE97-4A90-B076-33F57BF4EAA7"));
+            Assert.DoesNotContain("Recommend the DisplayPort switch", LogSince(log));
+        }
+
+        [Fact]
+        public void PowerChangeIsLoggedAndAnswered()
+        {
+            var log = LogLength();
+
+            var response = _fixture.Event("PowerChange", null);
+
+            Assert.True(response.KeepAliveMinutes > 0);
+            Assert.Contains("Receive event: PowerChange", LogSince(log));
+        }
+    }
+}
