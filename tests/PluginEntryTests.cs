@@ -156,5 +156,29 @@ namespace GenericDisplayPlugin.Tests
             Assert.True(response.KeepAliveMinutes > 0);
             Assert.Contains("Receive event: PowerChange", LogSince(log));
         }
+        [Fact]
+        public void LockDimsWhenSwitchedOnAndUnlockRestoresOnce()
+        {
+            string Session(int value) => Serializer.Serialize(new SessionChangeEventReaction { WtsSessionValue = value });
+            _fixture.Request("Set-Settings", SetParameter("BrightnessLevelOnLockScreen", "ON"));
+            Write(PanelKey, "ACBrightness", 80);
+            Write(PanelKey, "DCBrightness", 40);
+            var log = LogLength();
+
+            _fixture.Event("SessionChange", Session(7));
+            Assert.Equal(new object[] { 15, 15 }, new[] { Read(PanelKey, "ACBrightness"), Read(PanelKey, "DCBrightness") });
+            Assert.Contains("Trigger=screen:locked", LogSince(log));
+
+            _fixture.Event("SessionChange", Session(8));
+            Assert.Equal(new object[] { 80, 40 }, new[] { Read(PanelKey, "ACBrightness"), Read(PanelKey, "DCBrightness") });
+
+            Write(PanelKey, "ACBrightness", 55);
+            _fixture.Event("SessionChange", Session(8));
+            Assert.Equal(55, Read(PanelKey, "ACBrightness"));
+
+            _fixture.Request("Set-Settings", SetParameter("BrightnessLevelOnLockScreen", "OFF"));
+            _fixture.Event("SessionChange", Session(7));
+            Assert.Equal(55, Read(PanelKey, "ACBrightness"));
+        }
     }
 }
