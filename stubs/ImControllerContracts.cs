@@ -22,6 +22,7 @@ namespace Evritra.Modern.Contracts.Display
         public readonly string CommandNameGetSettingsChange = "Get-SettingsOnSystemChange";
         public readonly string CommandNameSetSettings = "Set-Settings";
         public readonly string CommandNameLaunchDisplayProperty = "Launch-DisplayProperties";
+        public readonly string CommandNameGetAverageBrightness = "Get-AverageBrightness";
         public readonly string DataTypeCommonResponse = "CommonResponse";
         public readonly string DataTypeDisplayResponse = "DisplaySettingsResponse";
         public readonly string DataTypeCapabilityResponse = "CapabilityResponse";

@@ -1,4 +1,7 @@
+using System.Collections.Concurrent;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Evritra.Modern.ImController.ImClient.Models;
 using Evritra.Modern.CoreTypes.Contracts.Messaging.v2.Commands;
 using Evritra.Modern.CoreTypes.Events.WindowMessage;
@@ -179,6 +182,52 @@ namespace GenericDisplayPlugin.Tests
             _fixture.Request("Set-Settings", SetParameter("BrightnessLevelOnLockScreen", "OFF"));
             _fixture.Event("SessionChange", Session(7));
             Assert.Equal(55, Read(PanelKey, "ACBrightness"));
+        }
+        [Fact]
+        public void SettingsOnSystemChangeAnswersEachChangeUntilTheDurationEnds()
+        {
+            var intermediates = new BlockingCollection<string>();
+            string Poll(string duration, WaitHandle cancelEvent) => _fixture.Request("Get-SettingsOnSystemChange",
+                SetParameter("IntermediateResponseDuration", duration), intermediate: response => { intermediates.Add(response); return true; }, cancel: cancelEvent);
+            Write(PanelKey, "ACBrightness", 63);
+
+            var poll = Task.Run(() => Poll("00:00:04", null));
+            Assert.True(intermediates.TryTake(out var first, 2000));
+            Assert.Equal("63", Value(first, "Brightness"));
+            Write(PanelKey, "ACBrightness", 64);
+            Assert.True(intermediates.TryTake(out var changed, 2000));
+            Assert.Equal("64", Value(changed, "Brightness"));
+            Assert.False(Serializer.Deserialize<BrokerResponseTask>(changed).IsComplete);
+            Assert.True(Serializer.Deserialize<BrokerResponseTask>(poll.Result).IsComplete);
+            Assert.Equal("64", Value(poll.Result, "Brightness"));
+
+            var cancel = new ManualResetEvent(false);
+            var cancelled = Task.Run(() => Poll("00:01:00", cancel));
+            Assert.True(intermediates.TryTake(out _, 2000));
+            cancel.Set();
+            Assert.True(cancelled.Wait(2000));
+            Assert.Equal("", Data(cancelled.Result));
+        }
+
+        [Fact]
+        public void AverageBrightnessOnBatteryIsWeightedBySeconds()
+        {
+            Write(PanelKey, "DCBrightness", 20);
+            try
+            {
+                Write(PanelKey, "StatusChange", 0);
+                Thread.Sleep(1000);
+                _fixture.Request("Set-Settings", SetParameter("Brightness", "80"));
+                Thread.Sleep(5000);
+
+                // The plug-in counts a brightness until the next one has held for a second: about 2 s at 20, 4 s at 80.
+                var average = int.Parse(Value(_fixture.Request("Get-AverageBrightness"), "AverageBrightness"));
+                Assert.InRange(average, 56, 68);
+            }
+            finally
+            {
+                Write(PanelKey, "StatusChange", 1);
+            }
         }
     }
 }

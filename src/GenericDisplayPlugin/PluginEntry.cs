@@ -32,6 +32,7 @@ namespace Plugin_Display_Common
             _commandMapper.RegisterRequestCommandHandler(DisplayContractConstants.Get.ContractName, DisplayContractConstants.Get.CommandNameGetSettingsChange, _requestResponder.GetSettingsOnSystemChange);
             _commandMapper.RegisterRequestCommandHandler(DisplayContractConstants.Get.ContractName, DisplayContractConstants.Get.CommandNameSetSettings, _requestResponder.HandleSetCommand);
             _commandMapper.RegisterRequestCommandHandler(DisplayContractConstants.Get.ContractName, DisplayContractConstants.Get.CommandNameLaunchDisplayProperty, _requestResponder.LaunchControlPanel);
+            _commandMapper.RegisterRequestCommandHandler(DisplayContractConstants.Get.ContractName, DisplayContractConstants.Get.CommandNameGetAverageBrightness, _requestResponder.GetAverageBrightness);
             _commandMapper.RegisterEventHandler(WindowMessageEventConstants.Get.WindowMessageEventMonitorName, WindowMessageEventConstants.Get.WindowMessageSessionTriggerName, _requestResponder.OnSessionChange);
             _commandMapper.RegisterEventHandler(WindowMessageEventConstants.Get.WindowMessageEventMonitorName, WindowMessageEventConstants.Get.WindowMessageDeviceTriggerName, _requestResponder.OnDeviceChange);
              _commandMapper.RegisterEventHandler(WindowMessageEventConstants.Get.WindowMessageEventMonitorName, WindowMessageEventConstants.Get.WindowMessagePowerTriggerName, _requestResponder.ResponseToPowerEvent);

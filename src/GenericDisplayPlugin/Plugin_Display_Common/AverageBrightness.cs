@@ -125,7 +125,7 @@ namespace Plugin_Display_Common
 
             try 
             {
-                Registry.CurrentUser.CreateSubKey(Constants.REG_KEY_DISPLAY_CHANGE);
+                Registry.CurrentUser.CreateSubKey(Constants.REG_KEY_DISPLAY_CHANGE).Close();
                 RegOpenKey(HKEY_CURRENT_USER, Constants.REG_KEY_DISPLAY_CHANGE, ref mhCtrlNwKey);
                 RegOpenKeyEx(HKEY_LOCAL_MACHINE, Constants.REG_KEY_ROTATION_ENABLED, RegOption.NonVolatile, RegSAM.WOW64_64Key | RegSAM.Read, ref mhRotationNwKey);
                 RegOpenKeyEx(HKEY_LOCAL_MACHINE, Constants.REG_KEY_USERCHOICE, RegOption.NonVolatile, RegSAM.WOW64_32Key | RegSAM.Read, ref mhMetricsNwKey);
@@ -281,6 +281,7 @@ namespace Plugin_Display_Common
                 if (DataKey != null)
                 {
                     DataKey.SetValue("StatusChange", this.isACSupported);
+                    DataKey.Close();
                 }
                 if (this.isACSupported == 0)
                 {

@@ -80,6 +80,7 @@ namespace Plugin_Display_Common
         {
             GetEnclosureType();
             RecoverDynamicBrightnessControl();
+            StartMonitor();
             if (IsSettingsAppRunning())
             {
                 OptInorOut();
@@ -248,6 +249,18 @@ namespace Plugin_Display_Common
                     RunBrightnessMonitor(IntPtr.Zero, IntPtr.Zero, String.Empty, 0);
                 });
                 m_thread.Start();
+                SystemEvents.SessionEnding += SystemEvents_SessionEnding;
+                SystemEvents.SessionSwitch += SystemEvents_SessionSwitch;
+                try
+                {
+                    m_watcher = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM Win32_PowerManagementEvent"));
+                    m_watcher.EventArrived += watcher_EventArrived;
+                    m_watcher.Start();
+                }
+                catch (Exception e)
+                {
+                    Logger.Log(Logger.LogSeverity.Warning, "StartMonitor: " + e.Message);
+                }
             }
         }
         
