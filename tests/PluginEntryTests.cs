@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -6,6 +8,7 @@ using Evritra.Modern.ImController.ImClient.Models;
 using Evritra.Modern.CoreTypes.Contracts.Messaging.v2.Commands;
 using Evritra.Modern.CoreTypes.Events.WindowMessage;
 using Evritra.Modern.Utilities.Services;
+using Plugin_Display_Common;
 using Xunit;
 using static GenericDisplayPlugin.Tests.PluginFixture;
 
@@ -228,6 +231,23 @@ namespace GenericDisplayPlugin.Tests
             {
                 Write(PanelKey, "StatusChange", 1);
             }
+        }
+        [Fact]
+        public void DebugLogIsWrittenOnceSwitchedOn()
+        {
+            var path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Lenovo\ImController\PluginData\GenericDisplayPlugin\DisplayDebugLog.txt";
+            var line = "debug line " + Guid.NewGuid();
+
+            LogHelper.isWriteLog = true;
+            LogHelper.WriteLog(line);
+
+            var written = false;
+            for (int i = 0; i < 30 && !written; i++)
+            {
+                Thread.Sleep(100);
+                written = File.Exists(path) && ReadShared(path).Contains(line);
+            }
+            Assert.True(written);
         }
     }
 }

@@ -125,12 +125,15 @@ namespace GenericDisplayPlugin.Tests
 
         public static long LogLength() => new FileInfo(LogFile).Length;
 
-        public static string LogSince(long length)
+        public static string LogSince(long length) => ReadShared(LogFile, length);
+
+        // Reads a file that the plug-in may still hold open for writing.
+        public static string ReadShared(string path, long from = 0)
         {
-            using (var log = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
-                log.Seek(length, SeekOrigin.Begin);
-                return new StreamReader(log).ReadToEnd();
+                reader.BaseStream.Seek(from, SeekOrigin.Begin);
+                return reader.ReadToEnd();
             }
         }
     }
