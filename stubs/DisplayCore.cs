@@ -23,22 +23,22 @@ namespace Display_Core
         private const string PortSwitchKey = @"SOFTWARE\Evritra\ImController\PluginData\GenericDisplayPlugin\DisplayPortSwitch";
         private const int DefaultBrightness = 50;
 
-        private static int Read(RegistryKey root, string path, string name, int absent)
+        private static int Read(string path, string name, int absent)
         {
-            using (var key = root.OpenSubKey(path))
+            using (var key = Registry.CurrentUser.OpenSubKey(path))
             {
                 return Convert.ToInt32(key?.GetValue(name) ?? absent);
             }
         }
 
-        private static bool IsOnAC() => Read(Registry.CurrentUser, PanelKey, "StatusChange", 1) != 0;
+        private static bool IsOnAC() => Read(PanelKey, "StatusChange", 1) != 0;
 
         private static bool IsPercent(int value) => value >= 0 && value <= 100;
 
         public uint GetAllBrightness(ref int dcPercent, ref int acPercent)
         {
-            dcPercent = Read(Registry.CurrentUser, PanelKey, "DCBrightness", DefaultBrightness);
-            acPercent = Read(Registry.CurrentUser, PanelKey, "ACBrightness", DefaultBrightness);
+            dcPercent = Read(PanelKey, "DCBrightness", DefaultBrightness);
+            acPercent = Read(PanelKey, "ACBrightness", DefaultBrightness);
             return ErrorType.DEF_SUCCESS;
         }
 
@@ -75,7 +75,7 @@ namespace Display_Core
 
         public uint GetAutoBrightness(ref int value)
         {
-            value = Read(Registry.CurrentUser, PanelKey, "AutoBrightness", 0);
+            value = Read(PanelKey, "AutoBrightness", 0);
             return ErrorType.DEF_SUCCESS;
         }
 
@@ -116,7 +116,7 @@ namespace Display_Core
 
         public bool GetDisplayPortSwitchCapabilityBit(out int capability)
         {
-            capability = Read(Registry.CurrentUser, PortSwitchKey, "Capability", 0);
+            capability = Read(PortSwitchKey, "Capability", 0);
             return capability != 0;
         }
 
@@ -126,7 +126,7 @@ namespace Display_Core
             {
                 return ErrorType.DEF_NO_CAPABILITY;
             }
-            position = Read(Registry.CurrentUser, PortSwitchKey, "Position", 0);
+            position = Read(PortSwitchKey, "Position", 0);
             return ErrorType.DEF_SUCCESS;
         }
 
@@ -146,7 +146,7 @@ namespace Display_Core
         // Windows would show a toast recommending the DisplayPort switch; here it is a log line.
         public void NotifyPortSwitchAvailability()
         {
-            if (Read(Registry.CurrentUser, PortSwitchKey, "StopRecommendedToast", 0) == 1)
+            if (Read(PortSwitchKey, "StopRecommendedToast", 0) == 1)
             {
                 Logger.Log(Logger.LogSeverity.Info, "DisplayPort switch recommendation stopped by the user");
                 return;

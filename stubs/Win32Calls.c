@@ -1,8 +1,9 @@
 /* Stand-in for the Windows calls of kernel32.dll and advapi32.dll that the plug-in's RegisterListener makes
  * (not this project's code), for Mono on Linux, where GenericDisplayPlugin.dll.config maps both DLLs here.
- * An event is an eventfd (auto-reset, the kind the plug-in creates). A registry key handle names the folder of
- * Mono's registry that holds the key; RegNotifyChangeKeyValue watches that folder (or its subtree) with inotify
- * and sets the event once, at the first change (asynchronously, as the plug-in asks). A wait returns WAIT_FAILED when a signal interrupts it. */
+ * An event is an eventfd (auto-reset, the kind the plug-in creates); a wait ends when any one event is set, and
+ * returns WAIT_FAILED when a signal interrupts it. A registry key handle names the folder of Mono's registry that
+ * holds the key; RegNotifyChangeKeyValue watches that folder (or its subtree) with inotify and sets the event once,
+ * at the first change (asynchronously, as the plug-in asks). */
 #define _GNU_SOURCE
 #include <ctype.h>
 #include <dirent.h>
@@ -186,7 +187,9 @@ int RegNotifyChangeKeyValue(intptr_t handle, int watchSubtree, int notifyFilter,
     int failed = pthread_create(&thread, &attributes, wait_for_change, watch);
     pthread_attr_destroy(&attributes);
     if (failed) {
+        pthread_mutex_lock(&key->lock);
         key->armed = 0;
+        pthread_mutex_unlock(&key->lock);
         close(inotify);
         free(watch);
         return ERROR_INVALID_HANDLE;
