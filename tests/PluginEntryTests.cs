@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Evritra.Modern.ImController.ImClient.Models;
@@ -210,6 +211,17 @@ namespace GenericDisplayPlugin.Tests
             cancel.Set();
             Assert.True(cancelled.Wait(2000));
             Assert.Equal("", Data(cancelled.Result));
+
+            // A session end (or a suspend) stops the monitor; the next long poll starts it again.
+            var responder = typeof(PluginEntry).Assembly.GetType("Plugin_Display_Common.RequestResponder");
+            responder.GetMethod("SystemEvents_SessionEnding", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(responder.GetProperty("Instance").GetValue(null), new object[] { null, EventArgs.Empty });
+            var restarted = Task.Run(() => Poll("00:00:03", null));
+            Assert.True(intermediates.TryTake(out _, 2000));
+            Write(PanelKey, "ACBrightness", 65);
+            Assert.True(intermediates.TryTake(out var afterEnd, 2000));
+            Assert.Equal("65", Value(afterEnd, "Brightness"));
+            Assert.True(Serializer.Deserialize<BrokerResponseTask>(restarted.Result).IsComplete);
         }
 
         [Fact]
@@ -237,17 +249,25 @@ namespace GenericDisplayPlugin.Tests
         {
             var path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Lenovo\ImController\PluginData\GenericDisplayPlugin\DisplayDebugLog.txt";
             var line = "debug line " + Guid.NewGuid();
+            string[] Written(int count)
+            {
+                var written = new string[0];
+                for (int i = 0; i < 50 && written.Length < count; i++)
+                {
+                    Thread.Sleep(100);
+                    written = File.Exists(path) ? ReadShared(path).Split('\n').Where(l => l.Contains(line)).Select(l => l.Split('\t')[1].TrimEnd('\r')).ToArray() : written;
+                }
+                return written;
+            }
 
             LogHelper.isWriteLog = true;
             LogHelper.WriteLog(line);
+            Assert.Equal(new[] { line }, Written(1));
 
-            var written = false;
-            for (int i = 0; i < 30 && !written; i++)
-            {
-                Thread.Sleep(100);
-                written = File.Exists(path) && ReadShared(path).Contains(line);
-            }
-            Assert.True(written);
+            // Lines logged from many threads at once are each written once.
+            var lines = Enumerable.Range(0, 2000).Select(i => line + " #" + i).ToArray();
+            Parallel.ForEach(lines, LogHelper.WriteLog);
+            Assert.Equal(lines.Append(line).OrderBy(l => l), Written(lines.Length + 1).OrderBy(l => l));
         }
     }
 }

@@ -15,7 +15,8 @@ namespace Plugin_Display_Common
             if (isWriteLog)
             {
                 if (!String.IsNullOrEmpty(strLogContent))
-                    m_Data.Add(DateTime.Now.ToString("MMdd,HH:mm:ss_fff") + "\t" + strLogContent);
+                    lock (m_Data)
+                        m_Data.Add(DateTime.Now.ToString("MMdd,HH:mm:ss_fff") + "\t" + strLogContent);
 
                 if (m_Task == null)
                 {
@@ -32,10 +33,13 @@ namespace Plugin_Display_Common
                             {
                                 if (m_Data.Count > 0)
                                 {
-                                    string strLog = m_Data[0];
+                                    string strLog;
+                                    lock (m_Data)
+                                        strLog = m_Data[0];
                                     _stream.WriteLine(strLog);
                                     _stream.Flush();
-                                    m_Data.RemoveAt(0);
+                                    lock (m_Data)
+                                        m_Data.RemoveAt(0);
                                 }
                                 else
                                     await Task.Delay(100);

@@ -55,7 +55,7 @@ namespace Plugin_Display_Common
         private object rLock = new object();
 
         bool bRecovered = true;
-        bool IsSwitchOn = true;
+        bool IsSwitchOn = false;
         bool IsUserChoiceChecked = true;
         int KeepAliveMins = 9000;
         static string MachineInfoPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Evritra\\ImController\\shared\\MachineInformation.xml";
@@ -227,6 +227,9 @@ namespace Plugin_Display_Common
                     m_watcher.Stop();
                     m_watcher = null;
                 }
+                SystemEvents.SessionEnding -= SystemEvents_SessionEnding;
+                SystemEvents.SessionSwitch -= SystemEvents_SessionSwitch;
+                m_isRun = false;
                 Logger.Log(Logger.LogSeverity.Info, "System Shutdown, kill thread");
             }
             catch (Exception e)
@@ -520,6 +523,7 @@ namespace Plugin_Display_Common
                     if (TimeSpan.TryParse(Serializer.Deserialize<DisplaySettingsRequest>(request.Command.Parameter).List.Items
                                 .First(setting => (setting.key == DisplayContractConstants.Get.IntermediateResponseDuration)).value, out interval))
                     {
+                        StartMonitor();
                         using (m_gListener.m_hNotify = new EventWaitHandle(true, EventResetMode.AutoReset))
                         {
                             var cts = new CancellationTokenSource(interval);
@@ -599,7 +603,7 @@ namespace Plugin_Display_Common
         {
             var imp = PluginManager.GetInstance();
             imp.Setup("GenericDisplayPlugin");
-            if (!this.IsDisplayPortSwitchCapable)
+            if (!this.IsDisplayPortSwitchCapable && !IsSwitchOn)
             {
                 KeepAliveMins = 5;
                 imp.SetEventPreference(PluginManager.PluginEventPreference.Opt_Out);
@@ -773,6 +777,7 @@ namespace Plugin_Display_Common
                         break;
                     }
                     Logger.Log(Logger.LogSeverity.Info, "Screen Locked.");
+                    lock (rLock)
                     lock (hLock)
                     {
 
