@@ -67,7 +67,7 @@ namespace Plugin_Display_Common
         private DateTime CurrentDate=DateTime.Today;
         List<Tuple<int, int>> ChangeList = new List<Tuple<int, int>>();
         Stopwatch DurationWatcher = new Stopwatch();
-        private string FileDirt = string.Empty;
+        private string AverageRecordPath = string.Empty;
         [FlagsAttribute]
         public enum RegOption
         {
@@ -102,12 +102,12 @@ namespace Plugin_Display_Common
            
             try 
             {
-                FileDirt = System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Lenovo\ImController\PluginData\GenericDisplayPlugin";
-                if (!System.IO.Directory.Exists(FileDirt))
+                AverageRecordPath = System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Lenovo\ImController\PluginData\GenericDisplayPlugin";
+                if (!System.IO.Directory.Exists(AverageRecordPath))
                 {
-                    System.IO.Directory.CreateDirectory(FileDirt);
+                    System.IO.Directory.CreateDirectory(AverageRecordPath);
                 }
-                FileDirt = System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Lenovo\ImController\PluginData\GenericDisplayPlugin\AverageRecord.txt";
+                AverageRecordPath = System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Lenovo\ImController\PluginData\GenericDisplayPlugin\AverageRecord.txt";
                 
             }
             catch(Exception e)
@@ -352,7 +352,7 @@ namespace Plugin_Display_Common
 
         private void WriteAverageTxt(int average, int duration,DateTime date)
         {
-            using (FileStream fsWrite = new FileStream(FileDirt, FileMode.OpenOrCreate, FileAccess.Write))
+            using (FileStream fsWrite = new FileStream(AverageRecordPath, FileMode.OpenOrCreate, FileAccess.Write))
             using (StreamWriter sw = new StreamWriter(fsWrite))
             {
                 sw.BaseStream.Seek(0, SeekOrigin.End);//append to the end of the file
@@ -369,25 +369,25 @@ namespace Plugin_Display_Common
         {
             try
             {
-                List<string> ContentList = new List<string>(File.ReadAllLines(FileDirt));
+                List<string> ContentList = new List<string>(File.ReadAllLines(AverageRecordPath));
                 List<string> ValidList = new List<string>();
                 for (int i = 0; i < ContentList.Count; i++)
                 {
-                    var strTemp = ContentList[i].Split(' ');
-                    DateTime ValidDate = strTemp[2] == string.Empty ? DateTime.Today : DateTime.Parse(strTemp[2]);
+                    var words = ContentList[i].Split(' ');
+                    DateTime ValidDate = words[2] == string.Empty ? DateTime.Today : DateTime.Parse(words[2]);
                     TimeSpan newspan = new TimeSpan(ValidDate.Ticks);
                     TimeSpan newspan2 = new TimeSpan(DateTime.Today.Ticks);
                     TimeSpan ts3 = newspan2.Subtract(newspan).Duration();
                     if (ts3.Days < 30 && ValidList.Contains(ContentList[i]) == false)
                     {
                         ValidList.Add(ContentList[i]);
-                        TotalBrightness += Convert.ToInt32(strTemp[0]) * Convert.ToInt32(strTemp[1]);
-                        TotalDuration += Convert.ToInt32(strTemp[1]);
+                        TotalBrightness += Convert.ToInt32(words[0]) * Convert.ToInt32(words[1]);
+                        TotalDuration += Convert.ToInt32(words[1]);
                         TotalDays++;
                     }
                    
                 }
-                File.WriteAllLines(FileDirt, ValidList.ToArray());
+                File.WriteAllLines(AverageRecordPath, ValidList.ToArray());
                 Logger.Log(Logger.LogSeverity.Information, "Read old days' info from Txt: total brightness:" + TotalBrightness + " totalduration:" + TotalDuration + " totaldays:" + TotalDays);
             }
             catch (Exception e)
@@ -479,7 +479,7 @@ namespace Plugin_Display_Common
         }
         public void SaveDataToReg()
         {
-            int iAveragae = 0;
+            int iAverage = 0;
             int iDuration = 0;
             try
             {              
@@ -491,17 +491,17 @@ namespace Plugin_Display_Common
                     Logger.Log(Logger.LogSeverity.Information, "SaveDatatoReg:last record:" + CurrentBrightness + " Duration:" + RecentDuration);
                 }
 
-                GetTodayData(ref iAveragae, ref iDuration);
+                GetTodayData(ref iAverage, ref iDuration);
 
                 using (var WriteAverageBrightness = Registry.CurrentUser.CreateSubKey(@"Software\evritra\imcontroller\plugindata\GenericDisplayPlugin\Average"))
                 {
                     if (WriteAverageBrightness != null)
                     {
-                        WriteAverageBrightness.SetValue("AverageBrightness", iAveragae.ToString());
+                        WriteAverageBrightness.SetValue("AverageBrightness", iAverage.ToString());
                         WriteAverageBrightness.SetValue("Duration", iDuration.ToString());
                         WriteAverageBrightness.SetValue("DateTime", CurrentDate.ToString("yyyy-MM-dd"));
                         WriteAverageBrightness.Close();
-                        Logger.Log(Logger.LogSeverity.Information, "Sleep or Shutdown,save data to Reg: " + "AverageBrightness:" + iAveragae + " Duration:" + iDuration + " DateTime" + CurrentDate.ToString("yyyy-MM-dd"));
+                        Logger.Log(Logger.LogSeverity.Information, "Sleep or Shutdown,save data to Reg: " + "AverageBrightness:" + iAverage + " Duration:" + iDuration + " DateTime" + CurrentDate.ToString("yyyy-MM-dd"));
                     }
                      DateMonitor.Abort();             
                 }
@@ -552,11 +552,11 @@ namespace Plugin_Display_Common
                             DurationWatcher.Start();
                         }
 
-                        int iAveragae = 0;
+                        int iAverage = 0;
                         int iDuration = 0;
-                        GetTodayData(ref iAveragae, ref iDuration);
-                        WriteAverageTxt(iAveragae, iDuration, CurrentDate);
-                        Logger.Log(Logger.LogSeverity.Information, "Current Day overs, write today's data to Txt:brightness:"+iAveragae+" Duration:"+iDuration+" DateTime"+ CurrentDate.ToString("yyyy-MM-dd") );
+                        GetTodayData(ref iAverage, ref iDuration);
+                        WriteAverageTxt(iAverage, iDuration, CurrentDate);
+                        Logger.Log(Logger.LogSeverity.Information, "Current Day overs, write today's data to Txt:brightness:"+iAverage+" Duration:"+iDuration+" DateTime"+ CurrentDate.ToString("yyyy-MM-dd") );
                         CurrentDate = DateTime.Today;
                     }
                 }

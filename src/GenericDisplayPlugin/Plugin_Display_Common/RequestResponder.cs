@@ -148,8 +148,8 @@ namespace Plugin_Display_Common
             try
             {
                 DisplayControl displayControl = new DisplayControl();
-                int dcPercent, acPercent, applicationState;
-                ReadConfig(out dcPercent, out acPercent, out applicationState);
+                int dcPercent, acPercent, lockState;
+                ReadConfig(out dcPercent, out acPercent, out lockState);
                 if (dcPercent != -1 && acPercent != -1)
                 {
                     displayControl.SetAllBrightness(dcPercent, acPercent);
@@ -663,10 +663,10 @@ namespace Plugin_Display_Common
             setting.key = DisplayContractConstants.Get.ValAutoBrightness;
             DisplayControl displayControl = new DisplayControl();
             int value = 0;
-            uint temp = displayControl.GetAutoBrightness(ref value);
+            uint ret = displayControl.GetAutoBrightness(ref value);
             setting.value = value == 1 ? XMLOnOff.ON.ToString() : XMLOnOff.OFF.ToString();
             setting.enabled = Boolean.TrueString;
-            setting.errorCode = temp.ToString("X8");
+            setting.errorCode = ret.ToString("X8");
             return setting;
         }
 
@@ -676,7 +676,7 @@ namespace Plugin_Display_Common
             setting.key = DisplayContractConstants.Get.ValScreenRotation;
             DisplayControl displayControl = new DisplayControl();
             int value = 0;
-            uint temp = displayControl.GetScreenRotation(ref value);
+            uint ret = displayControl.GetScreenRotation(ref value);
             setting.value = value == 1 ? XMLOnOff.ON.ToString() : XMLOnOff.OFF.ToString();
             if (value == 3)
             {
@@ -686,7 +686,7 @@ namespace Plugin_Display_Common
             {
                 setting.enabled = Boolean.TrueString;
             }
-            setting.errorCode = temp.ToString("X8");
+            setting.errorCode = ret.ToString("X8");
             return setting;
         }
         
