@@ -375,10 +375,7 @@ namespace Plugin_Display_Common
                 {
                     var words = ContentList[i].Split(' ');
                     DateTime ValidDate = words[2] == string.Empty ? DateTime.Today : DateTime.Parse(words[2]);
-                    TimeSpan newspan = new TimeSpan(ValidDate.Ticks);
-                    TimeSpan newspan2 = new TimeSpan(DateTime.Today.Ticks);
-                    TimeSpan ts3 = newspan2.Subtract(newspan).Duration();
-                    if (ts3.Days < 30 && ValidList.Contains(ContentList[i]) == false)
+                    if ((DateTime.Today - ValidDate).Duration().Days < 30 && ValidList.Contains(ContentList[i]) == false)
                     {
                         ValidList.Add(ContentList[i]);
                         TotalBrightness += Convert.ToInt32(words[0]) * Convert.ToInt32(words[1]);

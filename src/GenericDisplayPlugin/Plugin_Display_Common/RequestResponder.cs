@@ -351,7 +351,7 @@ namespace Plugin_Display_Common
 
         Task<BrokerResponseTask> SetCommand(ContractRequest request)
         {
-            uint ret = 0;
+            uint ret = ErrorType.DEF_SUCCESS;
             DisplaySettingsRequest req = Serializer.Deserialize<DisplaySettingsRequest>(request.Command.Parameter);
             DisplayControl displayControl = new DisplayControl();
             foreach (Setting setting in req.List.Items)
@@ -378,7 +378,7 @@ namespace Plugin_Display_Common
                     {
                         key.SetValue(Constants.REG_SCREENLOCK_BRIGHTNESS_CHANGE_ENABLED, brightnessLevelOnLockScreen == XMLOnOff.ON?1:0);
                         key.Close();
-                        IsSwitchOn = (brightnessLevelOnLockScreen == XMLOnOff.ON) ? true : false;
+                        IsSwitchOn = brightnessLevelOnLockScreen == XMLOnOff.ON;
                         OptInorOut();
                     }
                 }
@@ -650,7 +650,7 @@ namespace Plugin_Display_Common
             {
                 result = (int)key.GetValue(Constants.REG_SCREENLOCK_BRIGHTNESS_CHANGE_ENABLED, 0);
             }
-            IsSwitchOn = (result == 1) ? true : false;//if registry not exist, closed swtich in default
+            IsSwitchOn = result == 1;//if registry not exist, closed swtich in default
             setting.value = result == 1 ? XMLOnOff.ON.ToString() : XMLOnOff.OFF.ToString();
             setting.enabled = Boolean.TrueString;
             setting.errorCode = ErrorType.DEF_SUCCESS.ToString("X8");
